@@ -7,6 +7,12 @@ using UnityEngine;
 
 namespace TelbeVik
 {
+    // The perk a class line names in its third section.
+    internal enum PerkId
+    {
+        None, Riposte, Bulwark, Spellblade, Ironhide, Breaker, Bounty, Ambush, Rhythm, TwoHander, Staggering, Finisher, Arcane
+    }
+
     // The class perks. Each number is admin-only in config and synced from the server.
     static class Perks
     {

@@ -342,7 +342,7 @@ namespace TelbeVik
             if (sections.Length > 2 && sections[2].Trim().Length > 0)
             {
                 c.Perk = Perks.Parse(sections[2]);
-                if (c.Perk == Perks.Perk.None)
+                if (c.Perk == PerkId.None)
                 {
                     Problems.Add(c.Name + ": unknown perk '" + sections[2].Trim() + "'.");
                 }

@@ -1,0 +1,23 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using Xunit;
+
+namespace TelbeVik.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Awake_BindsEverySection_AppliesPatches_AndLogsSetup()
+        {
+            World.Up();
+            string cfg = File.ReadAllText(Path.Combine(World.ConfigFolder, Plugin.PluginGuid + ".cfg"));
+            foreach (string section in new[] { "1 - Steam Deck Guard", "3 - Classes", "4 - Class Perks", "5 - Ships", "6 - Skills", "7 - Comfort", "8 - Good Sleep" })
+                Assert.Contains("[" + section + "]", cfg);
+            Assert.DoesNotContain(Logger.Lines, l => l.Contains("failed"));
+            Assert.Contains(Logger.Lines, l => l.Contains("Classes: 12 classes, 16 class-bound skills and professions."));
+            Assert.Contains(Logger.Lines, l => l.Contains("Skills: tuned 5 of 5 game formulas"));
+            Assert.True(HarmonyLib.Harmony.GetAllPatchedMethods().Count() > 30);
+        }
+    }
+}
