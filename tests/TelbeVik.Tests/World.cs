@@ -19,7 +19,27 @@ namespace TelbeVik.Tests
             Frame.RunFor(4f, 0.1f);
         }
 
-        internal static Player Player { get { return Loader.LocalPlayer; } }
+        private static long nextId = 2000;
+
+        /// <summary>
+        /// A fresh local player spawned into the world in place of the last one, who leaves it.
+        /// The plugin's per-second checks start 3 s after a new local player appears.
+        /// </summary>
+        internal static Player NewPlayer(string name = "Tester")
+        {
+            Up();
+            Player old = Player.m_localPlayer;
+            Player.m_localPlayer = null;
+            if (old != null) Object.Destroy(old.gameObject);
+            Frame.EndOfFrame();
+            return Loader.Spawn(name, ++nextId);
+        }
+
+        /// <summary>Adds the game's Resting effect, as sitting by a fire under a roof does.</summary>
+        internal static void Rest(Player p)
+        {
+            p.GetSEMan().AddStatusEffect(SEMan.s_statusEffectResting);
+        }
 
         // Forces the static constructor to run.
         internal static void Up()
