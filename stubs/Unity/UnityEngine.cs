@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Object
     {
         private static int nextId;
-        private readonly int id = ++nextId;
+        private int id = ++nextId;
         internal bool destroyed;
 
         public string name { get; set; }
@@ -39,22 +39,21 @@ namespace UnityEngine
             if ((object)obj != null) Frame.pending.Add(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        // A copy with its components and children, each copied component's Awake run.
+        public static GameObject Instantiate(GameObject original)
         {
-            GameObject go = original as GameObject;
-            if (go != null)
-            {
-                GameObject clone = go.Copy(null);
-                clone.Wake();
-                return (T)(Object)clone;
-            }
-            Object copy = (Object)original.MemberwiseClone();
-            copy.destroyed = false;
-            copy.name = original.name + "(Clone)";
-            return (T)copy;
+            GameObject clone = original.Copy(null);
+            clone.Wake();
+            return clone;
         }
 
-        internal Object MemberwiseCopy() { return (Object)MemberwiseClone(); }
+        // A copy is a new object, with an instance ID of its own.
+        internal Object MemberwiseCopy()
+        {
+            Object copy = (Object)MemberwiseClone();
+            copy.id = ++nextId;
+            return copy;
+        }
     }
 
     public sealed class GameObject : Object
