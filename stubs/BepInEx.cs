@@ -27,8 +27,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths
@@ -38,7 +37,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata;
         public BaseUnityPlugin Instance;
     }
 
@@ -51,7 +49,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo { Instance = this };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
@@ -172,7 +170,6 @@ namespace BepInEx.Configuration
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description)
@@ -218,8 +215,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override Type SettingType { get { return typeof(T); } }
 
         public override object BoxedValue
         {

@@ -30,13 +30,8 @@ namespace Jotunn.Utils
     [System.AttributeUsage(System.AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : System.Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
     }
 }
@@ -46,12 +41,10 @@ namespace Jotunn.Entities
     public class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
     }
 }

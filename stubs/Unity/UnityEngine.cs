@@ -28,10 +28,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return !Dead(o); }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && Dead(this); }
         public override int GetHashCode() { return id; }
-        public override string ToString() { return name; }
 
         // Takes effect at the end of the frame.
         public static void Destroy(Object obj)
@@ -60,8 +58,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -376,9 +372,6 @@ namespace UnityEngine
         public static Vector2 zero { get { return new Vector2(0f, 0f); } }
         public static Vector2 one { get { return new Vector2(1f, 1f); } }
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
-        public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-        public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
-        public override string ToString() { return "(" + x + ", " + y + ")"; }
     }
 
     public struct Vector3
@@ -437,12 +430,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public Vector4 border;
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite { texture = texture, border = border };
+            return new Sprite();
         }
     }
 }
