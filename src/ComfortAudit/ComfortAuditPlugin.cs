@@ -22,7 +22,6 @@ namespace ComfortAudit
             RulesConfig.Bind(cfg);
             GoodSleep.Bind(cfg);
             GoodSleep.Register();
-            L10n.Strings.Register();
             Active = true;
         }
 

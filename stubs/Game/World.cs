@@ -235,7 +235,13 @@ public class Localization
 
     private void SetStartupLanguage()
     {
-        m_language = PlatformPrefs.GetString("language", "English");
+        SetupLanguage(PlatformPrefs.GetString("language", "English"));
+    }
+
+    public bool SetupLanguage(string language)
+    {
+        m_language = language;
+        return true;
     }
 
     public string GetSelectedLanguage()

@@ -17,6 +17,9 @@ namespace TelbeVik.Tests
             Assert.DoesNotContain(Logger.Lines, l => l.Contains("failed"));
             Assert.Contains(Logger.Lines, l => l.Contains("Classes: 12 classes, 16 class-bound skills and professions."));
             Assert.Contains(Logger.Lines, l => l.Contains("Skills: tuned 5 of 5 game formulas"));
+            // Awake reads no game text: the guard's first deferral comes from the game's own startup, after it.
+            int awakeDone = Logger.Lines.FindIndex(l => l.Contains("Skills: tuned"));
+            Assert.True(Logger.Lines.FindIndex(l => l.Contains("asked for game text")) > awakeDone);
             Assert.True(HarmonyLib.Harmony.GetAllPatchedMethods().Count() > 30);
         }
     }

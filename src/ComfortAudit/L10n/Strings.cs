@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.Globalization;
+using HarmonyLib;
 
 namespace ComfortAudit.L10n
 {
     /// <summary>
-    /// The English text of the part's $almerex_ tokens, added to the game's Localization.
+    /// The English text of the part's $almerex_ tokens, added to the game's Localization each time it sets up a language.
     /// </summary>
+    [HarmonyPatch]
     public static class Strings
     {
         private static readonly Dictionary<string, string> English = new Dictionary<string, string>
@@ -18,10 +20,12 @@ namespace ComfortAudit.L10n
             { "$almerex_rested_kept", "Rested kept from your last session: {0} left." },
         };
 
-        public static void Register()
+        [HarmonyPatch(typeof(Localization), nameof(Localization.SetupLanguage))]
+        [HarmonyPostfix]
+        public static void Register(Localization __instance)
         {
             foreach (KeyValuePair<string, string> kv in English)
-                Localization.instance.AddWord(kv.Key.Substring(1), kv.Value);
+                __instance.AddWord(kv.Key.Substring(1), kv.Value);
         }
 
         /// <summary>The token's text with its arguments filled in; an unknown token stays as it is.</summary>
