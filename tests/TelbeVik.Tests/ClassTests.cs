@@ -40,11 +40,6 @@ namespace TelbeVik.Tests
             panel.Find(child).GetComponent<Button>().onClick.Invoke();
         }
 
-        private static Skills.Skill Skill(Player p, Skills.SkillType t)
-        {
-            return p.GetSkills().GetSkillList().First(s => s.m_info.m_skill == t);
-        }
-
         // Leaves no class, claim, panel or changed setting behind.
         private static void CleanUp(Player p, params string[] classes)
         {
@@ -174,8 +169,8 @@ namespace TelbeVik.Tests
                 Classes.ChangeCost.Value = "Coins:5";
                 Classes.ChangeSkillLoss.Value = true;
                 p.GetInventory().AddItem(Loader.Prefabs["Coins"], 7);
-                Skill(p, Skills.SkillType.Blocking).m_level = 50f;
-                Skill(p, Skills.SkillType.Sneak).m_level = 50f;
+                World.Skill(p, Skills.SkillType.Blocking).m_level = 50f;
+                World.Skill(p, Skills.SkillType.Sneak).m_level = 50f;
 
                 Transform panel = OpenPanel(p);
                 Card(panel, "Rogue").GetComponent<Button>().onClick.Invoke();
@@ -186,8 +181,8 @@ namespace TelbeVik.Tests
                 Assert.Equal("Rogue", Classes.Current(p).Name);
                 Assert.Equal(2, p.GetInventory().CountItems("$item_coins"));
                 Assert.Equal(ZNet.instance.m_netTime.ToString("R", CultureInfo.InvariantCulture), p.m_customData[Classes.ChangedKey]);
-                Assert.Equal(30f, Skill(p, Skills.SkillType.Blocking).m_level);
-                Assert.Equal(50f, Skill(p, Skills.SkillType.Sneak).m_level);
+                Assert.Equal(30f, World.Skill(p, Skills.SkillType.Blocking).m_level);
+                Assert.Equal(50f, World.Skill(p, Skills.SkillType.Sneak).m_level);
                 string held;
                 Assert.False(ZoneSystem.instance.GetGlobalKey("twixclass_raider", out held));
                 Assert.True(ZoneSystem.instance.GetGlobalKey("twixclass_rogue", out held));

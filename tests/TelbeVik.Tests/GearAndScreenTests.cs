@@ -199,7 +199,7 @@ namespace TelbeVik.Tests
         public void Training_PicksGainDouble_OthersStopAtTheCap_WeaponSkillsFollowTheClass()
         {
             Player p = Classed("Warrior");
-            Skill(p, Skills.SkillType.Run).m_level = 29f;
+            World.Skill(p, Skills.SkillType.Run).m_level = 29f;
             Skills.SkillType[] all = { Skills.SkillType.Jump, Skills.SkillType.Run, Skills.SkillType.Swords,
                 Skills.SkillType.Knives, Skills.SkillType.Unarmed, Skills.SkillType.Pickaxes };
             foreach (Skills.SkillType t in all)
@@ -208,7 +208,7 @@ namespace TelbeVik.Tests
                 p.GetSkills().RaiseSkill(t, 1f);
             }
             // Jump is a pick; Run is listed, not picked; no sword held: two-handed swords count.
-            Assert.Equal(new[] { 4f, 30f, 2f, 0f, 2f, 2f }, all.Select(t => Skill(p, t).m_level));
+            Assert.Equal(new[] { 4f, 30f, 2f, 0f, 2f, 2f }, all.Select(t => World.Skill(p, t).m_level));
         }
 
         [Fact]
@@ -218,14 +218,14 @@ namespace TelbeVik.Tests
             p.EquipItem(Give(p, "SwordIron"));
             p.m_customData[Classes.DataKey] = "Warrior";
             p.GetSkills().RaiseSkill(Skills.SkillType.Swords, 1f);
-            Assert.Equal(0f, Skill(p, Skills.SkillType.Swords).m_level);
+            Assert.Equal(0f, World.Skill(p, Skills.SkillType.Swords).m_level);
 
             p.m_customData.Remove(Classes.DataKey);
             p.GetSkills().RaiseSkill(Skills.SkillType.Swords, 1f);
-            Skill(p, Skills.SkillType.Jump).m_level = 30f;
+            World.Skill(p, Skills.SkillType.Jump).m_level = 30f;
             p.GetSkills().RaiseSkill(Skills.SkillType.Jump, 1f);
-            Assert.Equal(0f, Skill(p, Skills.SkillType.Swords).m_level);
-            Assert.Equal(30f, Skill(p, Skills.SkillType.Jump).m_level);
+            Assert.Equal(0f, World.Skill(p, Skills.SkillType.Swords).m_level);
+            Assert.Equal(30f, World.Skill(p, Skills.SkillType.Jump).m_level);
         }
 
         // J10
@@ -362,7 +362,7 @@ namespace TelbeVik.Tests
         public void SkillHover_SaysWhenAtTheCap_FallsBackWithoutTheMod_AndCanBeTurnedOff()
         {
             Player p = Classed("Warrior");
-            Skill(p, Skills.SkillType.Run).m_level = 30f;
+            World.Skill(p, Skills.SkillType.Run).m_level = 30f;
             SkillsDialog d = Dialog();
             bool details = SkillRules.Details.Value;
             try
@@ -464,11 +464,6 @@ namespace TelbeVik.Tests
         }
 
         private static ItemDrop.ItemData Give(Player p, string item) { return p.GetInventory().AddItem(Loader.Prefabs[item], 1); }
-
-        private static Skills.Skill Skill(Player p, Skills.SkillType t)
-        {
-            return p.GetSkills().GetSkillList().First(s => s.m_info.m_skill == t);
-        }
 
         private static Transform Panel() { return GUIManager.CustomGUIFront.transform.Find("AlmerexClassPanel"); }
 

@@ -336,7 +336,7 @@ namespace TelbeVik.Tests
 
         private static void Level(Player p, Skills.SkillType t, float level)
         {
-            p.GetSkills().GetSkillList().First(s => s.m_info.m_skill == t).m_level = level;
+            World.Skill(p, t).m_level = level;
         }
 
         [Fact]

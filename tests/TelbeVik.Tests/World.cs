@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using TelbeVikHost;
 using UnityEngine;
 using Xunit;
@@ -39,6 +40,11 @@ namespace TelbeVik.Tests
         internal static void Rest(Player p)
         {
             p.GetSEMan().AddStatusEffect(SEMan.s_statusEffectResting);
+        }
+
+        internal static Skills.Skill Skill(Player p, Skills.SkillType t)
+        {
+            return p.GetSkills().GetSkillList().First(s => s.m_info.m_skill == t);
         }
 
         // Forces the static constructor to run.
