@@ -361,7 +361,10 @@ namespace TelbeVik
         static void Prefix(GameObject go, UserInfo sender)
         {
             if (!Classes.On || !Classes.NameTags.Value || go == null || sender == null || sender.Name == null) return;
-            var cls = Classes.PublishedClass(go.GetComponent<Player>());
+            var player = go.GetComponent<Player>();
+            // Only other players' lines are tagged, as with name tags.
+            if (player == Player.m_localPlayer) return;
+            var cls = Classes.PublishedClass(player);
             // The name is changed in place, so the tag shows wherever this sender is shown. A
             // trailing "]" stops a second tag.
             if (cls != null && !sender.Name.EndsWith("]")) sender.Name += " [" + cls + "]";

@@ -256,7 +256,8 @@ namespace TelbeVik.Tests
                 int n = Chat.instance.m_chatBuffer.Count;
                 Chat.instance.OnNewChatMessage(astrid.gameObject, 9401, Vector3.zero, Talker.Type.Normal, sender, "hail");
                 Chat.instance.OnNewChatMessage(astrid.gameObject, 9401, Vector3.zero, Talker.Type.Normal, sender, "again");
-                Assert.Equal(new[] { "Astrid [Rogue]: hail", "Astrid [Rogue]: again" }, Chat.instance.m_chatBuffer.Skip(n));
+                Chat.instance.OnNewChatMessage(p.gameObject, 9400, Vector3.zero, Talker.Type.Normal, new UserInfo { Name = "Tester" }, "hi");
+                Assert.Equal(new[] { "Astrid [Rogue]: hail", "Astrid [Rogue]: again", "Tester: hi" }, Chat.instance.m_chatBuffer.Skip(n));
             }
             finally { Gone(astrid); }
         }
