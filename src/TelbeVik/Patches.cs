@@ -43,15 +43,15 @@ namespace TelbeVik
             if (hit.m_skill == Skills.SkillType.Axes)
             {
                 var weapon = p.GetCurrentWeapon();
-                Wpn cls;
-                if (weapon != null && Classes.Classify(weapon, out cls) && Classes.IsAxe(cls) && !Classes.HasWeapon(p, cls))
+                Wpn kind;
+                if (weapon != null && Classes.Classify(weapon, out kind) && Classes.IsAxe(kind) && !Classes.HasWeapon(p, kind))
                 {
                     // The message shows at most once every 4 seconds, however many hits are
                     // dropped.
                     if (Time.time - lastMessage > 4f)
                     {
                         lastMessage = Time.time;
-                        p.Message(MessageHud.MessageType.TopLeft, "Your class can chop with " + Classes.WeaponName(cls) + " but not fight with them.");
+                        p.Message(MessageHud.MessageType.TopLeft, "Your class can chop with " + Classes.WeaponName(kind) + " but not fight with them.");
                     }
                     // A dropped hit also skips every perk.
                     return false;
@@ -86,12 +86,12 @@ namespace TelbeVik
         static void Postfix(ItemDrop.ItemData item, ref string __result)
         {
             if (!Classes.On || Classes.All.Count == 0) return;
-            Wpn cls;
-            if (!Classes.Classify(item, out cls)) return;
-            var mine = Classes.HasWeapon(Player.m_localPlayer, cls);
-            __result += "\n\n" + (mine ? "<color=#9FD18B>" : "<color=#FF8C7A>") + "Classes: " + Classes.WhoText(cls) + "</color>";
+            Wpn kind;
+            if (!Classes.Classify(item, out kind)) return;
+            var mine = Classes.HasWeapon(Player.m_localPlayer, kind);
+            __result += "\n\n" + (mine ? "<color=#9FD18B>" : "<color=#FF8C7A>") + "Classes: " + Classes.WhoText(kind) + "</color>";
             // Axes outside the class still get the chopping note.
-            if (Classes.IsAxe(cls) && !mine) __result += "\n<color=orange>You can chop wood with it, but not fight.</color>";
+            if (Classes.IsAxe(kind) && !mine) __result += "\n<color=orange>You can chop wood with it, but not fight.</color>";
         }
     }
 

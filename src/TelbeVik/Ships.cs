@@ -78,12 +78,12 @@ namespace TelbeVik
                 return;
             }
             Entry entry;
-            string mine = Utils.GetPrefabName(ship.gameObject);
-            if (!ByPrefab.TryGetValue(mine, out entry))
+            string prefab = Utils.GetPrefabName(ship.gameObject);
+            if (!ByPrefab.TryGetValue(prefab, out entry))
             {
                 return;
             }
-            Ship original = Original(mine);
+            Ship original = Original(prefab);
             // The prefab's own Ship is the baseline and is never scaled. Each apply starts from
             // it, so repeated applies never compound. Nothing is applied before ZNetScene exists.
             if (original == null || original == ship)

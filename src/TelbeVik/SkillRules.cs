@@ -371,13 +371,13 @@ namespace TelbeVik
 
             // The first load of the chance, and the amount load followed by
             // add / stloc x / ldloc y / ldloc x / add / stloc y.
-            int srgb = -1;
+            int chanceAt = -1;
             int extra = -1;
             for (int i = 0; i < code.Count; i++)
             {
-                if (srgb < 0 && code[i].LoadsField(chance))
+                if (chanceAt < 0 && code[i].LoadsField(chance))
                 {
-                    srgb = i;
+                    chanceAt = i;
                 }
 
                 // Only the first amount match counts, and the seven-instruction pattern must fit
@@ -402,11 +402,11 @@ namespace TelbeVik
 
             // Both anchors must be found, with the chance read first. Otherwise DoCrafting is left
             // as it was and noted as missed.
-            bool ok = srgb >= 0 && extra >= 0 && srgb < extra;
+            bool ok = chanceAt >= 0 && extra >= 0 && chanceAt < extra;
 
             if (ok)
             {
-                SkillRules.ToCall(code[srgb], "CraftBonusChance");
+                SkillRules.ToCall(code[chanceAt], "CraftBonusChance");
 
                 // The amount load becomes the call, and the later local load becomes a second
                 // call on the gui.

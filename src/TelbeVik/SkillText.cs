@@ -418,12 +418,12 @@ namespace TelbeVik
         // and what a class pick would give at 100 when the ceiling is lower.
         internal static string Describe(string n, int level, int ceiling)
         {
-            string need = Effects(n, level);
+            string now = Effects(n, level);
             // A skill Effects doesn't handle gets no extra lines.
-            if (need == null) return null;
+            if (now == null) return null;
             System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
             string max = level >= ceiling ? (ceiling >= 100 ? ", max" : ", your cap") : "";
-            lines.Add(Color(Gold, "Now (" + level + max + "):") + " " + need);
+            lines.Add(Color(Gold, "Now (" + level + max + "):") + " " + now);
             // Stops at the first level that brings something; levels past the ceiling are never
             // offered.
             for (int next = level + 1; next <= ceiling; next++)
@@ -462,14 +462,14 @@ namespace TelbeVik
                 return;
             try
             {
-                System.Collections.Generic.List<GameObject> rows0 =
+                System.Collections.Generic.List<GameObject> rows =
                     Elements.GetValue(__instance) as System.Collections.Generic.List<GameObject>;
                 System.Collections.Generic.List<Skills.Skill> skills = player.GetSkills().GetSkillList();
-                if (rows0 == null || skills == null) return;
+                if (rows == null || skills == null) return;
                 ClassDef cls = Classes.On ? Classes.Current(player) : null;
                 // Rows and skills are paired by index, so m_elements has to follow GetSkillList's
                 // order. Math.Min keeps a shorter list from overrunning.
-                int n = Math.Min(rows0.Count, skills.Count);
+                int n = Math.Min(rows.Count, skills.Count);
                 for (int i = 0; i < n; i++)
                 {
                     Skills.SkillType t = skills[i].m_info.m_skill;
@@ -485,7 +485,7 @@ namespace TelbeVik
                     int level = (int)Math.Floor(skills[i].m_level + 0.001f);
                     string extra = SkillText.Describe(row, level, ceiling);
                     if (extra == null) continue;
-                    UITooltip tip = rows0[i].GetComponentInChildren<UITooltip>();
+                    UITooltip tip = rows[i].GetComponentInChildren<UITooltip>();
                     if (tip != null) tip.m_text += "\n\n" + extra;
                 }
             }
@@ -512,10 +512,10 @@ namespace TelbeVik
             try
             {
                 GameObject box = ItemBox();
-                System.Collections.Generic.List<GameObject> rows0 = Elements != null ?
+                System.Collections.Generic.List<GameObject> rows = Elements != null ?
                     Elements.GetValue(__instance) as System.Collections.Generic.List<GameObject> : null;
-                if (box == null || rows0 == null) return;
-                foreach (GameObject row in rows0)
+                if (box == null || rows == null) return;
+                foreach (GameObject row in rows)
                 {
                     UITooltip tip = row != null ? row.GetComponentInChildren<UITooltip>() : null;
                     if (tip == null) continue;
