@@ -785,7 +785,7 @@ namespace TelbeVik
                     (Classes.Problems.Count > 1 ? " (+" + (Classes.Problems.Count - 1) + " more, see the log)" : ""),
                     Body, 14, new Color(1f, 0.55f, 0.48f), TextAnchor.MiddleLeft, ListX, H - 46f, W - 60f, 20f);
             }
-            else if (Chainloader.PluginInfos.ContainsKey("org.bepinex.plugins.professions"))
+            else if (Chainloader.PluginInfos.ContainsKey(Classes.ProfessionsGuid))
             {
                 AddText(d, "Professions", "Smoothbrain Professions is still installed: classes replace it, remove it from the mod profile.",
                     Body, 14, new Color(1f, 0.55f, 0.48f), TextAnchor.MiddleLeft, ListX, H - 46f, W - 60f, 20f);

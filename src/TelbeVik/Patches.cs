@@ -324,7 +324,7 @@ namespace TelbeVik
             if (list == null) return;
             // Destroy only takes effect at the end of the frame, so the old row is detached first
             // and cannot be found or counted again.
-            var old = list.Find("AlmerexClassRow");
+            var old = list.Find(ClassPanel.SkillsRowName);
             if (old != null)
             {
                 old.SetParent(null, false);
