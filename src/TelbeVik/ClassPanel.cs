@@ -364,8 +364,7 @@ namespace TelbeVik
 
             EventTrigger.Entry enter = new EventTrigger.Entry();
             enter.eventID = EventTriggerType.PointerEnter;
-            string captured = info;
-            enter.callback.AddListener((BaseEventData d) => { ShowInfo(captured); });
+            enter.callback.AddListener((BaseEventData d) => { ShowInfo(info); });
             trig.triggers.Add(enter);
 
             EventTrigger.Entry leave = new EventTrigger.Entry();
@@ -889,8 +888,7 @@ namespace TelbeVik
             cb.pressedColor = new Color(0.85f, 0.78f, 0.62f);
             cb.selectedColor = Color.white;
             btn.colors = cb;
-            ClassDef captured = c;
-            btn.onClick.AddListener(() => Select(captured));
+            btn.onClick.AddListener(() => Select(c));
 
             Emblem(go.transform, c, 8f, 7f, h - 14f);
 

@@ -287,7 +287,7 @@ namespace TelbeVik
         // The game's skills by their SkillType name; any other name by the hash of the name.
         internal static Skills.SkillType SkillId(string name)
         {
-            foreach (Skills.SkillType t in (Skills.SkillType[])Enum.GetValues(typeof(Skills.SkillType)))
+            foreach (Skills.SkillType t in Enum.GetValues(typeof(Skills.SkillType)))
             {
                 if (t == Skills.SkillType.None || t == Skills.SkillType.All)
                 {
@@ -1303,7 +1303,7 @@ namespace TelbeVik
                 }
                 list.Add(prefab.name);
             }
-            foreach (Wpn w in (Wpn[])Enum.GetValues(typeof(Wpn)))
+            foreach (Wpn w in Enum.GetValues(typeof(Wpn)))
             {
                 List<string> list;
                 groups.TryGetValue(w, out list);
